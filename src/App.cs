@@ -14,6 +14,8 @@ public class App : Application
 
     public static double ScreenshotDelaySeconds { get; set; } = 3.0;
 
+    public static string UpdateFeed { get; set; } = UpdateServiceCross.DefaultFeed;
+
     public override void Initialize()
     {
         AvaloniaXamlLoader.Load(this);

@@ -1,15 +1,26 @@
-using System.Collections.Generic;
+using Avalonia.Controls;
 
 namespace PdfCentral.Cross;
 
 /// <summary>
-/// A node in the document outline (table of contents).
+/// The document outline as a tree; the owner scrolls the pages when a node is picked.
 /// </summary>
-public sealed class BookmarkNode
+public partial class BookmarkPanel : UserControl
 {
-    /// <summary>
-    /// Untitled is the default used when no title is set.
-    /// </summary>
-    public string Title { get; set; } = "Untitled";
-    public List<BookmarkNode> Children { get; } = new();
+    public event Action<BookmarkNode>? NodePicked;
+
+    public BookmarkPanel()
+    {
+        InitializeComponent();
+        Tree.SelectionChanged += (_, _) =>
+        {
+            if (Tree.SelectedItem is BookmarkNode node) NodePicked?.Invoke(node);
+        };
+    }
+
+    public void Show(IReadOnlyList<BookmarkNode> roots)
+    {
+        Tree.ItemsSource = roots;
+        IsVisible = roots.Count > 0;
+    }
 }

@@ -17,13 +17,24 @@ public sealed class PageText
     public Rect[] Boxes = System.Array.Empty<Rect>();  // PDF points, top-left origin, per char
 }
 
+/// <summary>
+/// A node in the document outline (table of contents).
+/// </summary>
 public sealed class BookmarkNode
 {
-    public string Title { get; set; } = "";
+    /// <summary>
+    /// Untitled is the default used when no title is set.
+    /// </summary>
+    public string Title { get; set; } = "Untitled";
     public int PageIndex { get; set; } = -1;
     public double YUpPts { get; set; } = double.NaN;
     public List<BookmarkNode> Children { get; } = new();
 }
+
+public enum LinkKind { PageDest, Uri }
+
+/// <summary>One hit of <see cref="PdfEngine.SearchAsync"/>: a run of chars in a page's text.</summary>
+public readonly record struct SearchMatch(int Page, int Index, int Length);
 
 public sealed class PageLink
 {

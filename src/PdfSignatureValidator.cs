@@ -4,6 +4,8 @@ using System.Security.Cryptography.X509Certificates;
 
 namespace PdfCentral.Cross;
 
+public enum SignatureStatus { Unknown, Valid, Warning, Invalid }
+
 /// <summary>
 /// A digital signature found in the document, with a validation result.
 /// </summary>
