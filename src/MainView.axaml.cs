@@ -145,7 +145,8 @@ public partial class MainView : UserControl
         var outline = await doc.GetBookmarksAsync();
         if (_doc != doc) return;
         Bookmarks.Show(outline);
-        ShowSignatures(await doc.GetSignaturesAsync());
+        var signatures = await doc.GetSignaturesAsync();
+        if (_doc == doc) ShowSignatures(signatures);
     }
 
     private void CloseDocument()
