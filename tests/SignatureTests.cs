@@ -62,7 +62,9 @@ public class SignatureTests
         store.Add(publicCert);
         try
         {
-            var s = await ReadSignature(pdf);
+            // The chain engine reads the user's root store again only every few seconds.
+            PdfSignature s;
+            for (int i = 0; (s = await ReadSignature(pdf)).Status != SignatureStatus.Valid && i < 80; i++) await Task.Delay(100);
             Assert.Equal(("Test Root Signer", true), (s.SignerName, s.SignerTrusted));
             Assert.Equal(SignatureStatus.Valid, s.Status);
         }

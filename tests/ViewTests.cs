@@ -132,8 +132,13 @@ public class ViewTests
         var roots = (BookmarkNode[])tree.ItemsSource!;
         tree.SelectedItem = roots[1];
         await WaitFor(() => Page(view) == "2");
+        // Zoomed in, page 3 is tall enough to put Section Three's line (500 pt up) at the top.
+        Click(view, "ZoomInButton");
+        Click(view, "ZoomInButton");
         tree.SelectedItem = roots[1].Children[0];
         await WaitFor(() => Page(view) == "3");
+        double zoom = 1.25 * 1.25, pageTop = 12 + 2 * (792 * zoom + 12);
+        Assert.Equal(pageTop + (792 - 500) * zoom, view.Find<ScrollViewer>("Scroller").Offset.Y, 3);
     }
 
     [AvaloniaFact]
