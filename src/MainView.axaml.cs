@@ -51,8 +51,9 @@ public partial class MainView : UserControl
         NextMatchButton.Click += (_, _) => _ = GoToMatchAsync(_matchIndex + 1);
         UpdateButton.Click += (_, _) => _ = CheckForUpdatesAsync();
         DownloadButton.Click += (_, _) => _ = LaunchAsync(_downloadUrl);
-        UnlockButton.Click += (_, _) => _ = OpenAsync(_lockedPath!, PasswordBox.Text ?? "");
-        OnEnter(PasswordBox, () => _ = OpenAsync(_lockedPath!, PasswordBox.Text ?? ""));
+        Action unlock = () => _ = OpenAsync(_lockedPath!, PasswordBox.Text ?? "");
+        UnlockButton.Click += (_, _) => unlock();
+        OnEnter(PasswordBox, unlock);
         OnEnter(SearchBox, () => _ = SearchAsync());
         OnEnter(PageBox, () =>
         {
@@ -154,7 +155,7 @@ public partial class MainView : UserControl
         _searchCts?.Cancel();
         _matches.Clear();
         _matchIndex = -1;
-        _highlights.Clear();
+        ClearHighlights();
         MatchText.Text = "";
         foreach (var slot in _slots) (slot.Image.Source as IDisposable)?.Dispose();
         _slots.Clear();
