@@ -138,7 +138,6 @@ public partial class MainView : UserControl
         Scroller.Offset = default;
         FileText.Text = doc.FileName;
         PageCountText.Text = $"/ {doc.PageCount}";
-        PageBox.Text = "1";
         _current = 0;
         if (TopLevel.GetTopLevel(this) is Window window) window.Title = $"{doc.FileName} - PDF Viewer";
         UpdateVisiblePages();
@@ -207,7 +206,6 @@ public partial class MainView : UserControl
         // Lay out at once so the page that was current can be scrolled to in the new extent.
         UpdateLayout();
         ScrollToPage(page);
-        UpdateVisiblePages();
     }
 
     private void UpdateVisiblePages()
