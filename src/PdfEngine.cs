@@ -136,10 +136,11 @@ public sealed class PdfEngine : IDisposable
     {
         EnsureInit();
         // The byte array stays pinned for the document's whole lifetime because PDFium reads from
-        // this memory lazily; it is freed only in the Dispose job after the document is closed.
+        // this memory lazily; it is freed in the Dispose job after the document is closed, or at
+        // once when the open fails, since no engine is handed out then.
         _pin = GCHandle.Alloc(_bytes, GCHandleType.Pinned);
         _doc = Pdfium.FPDF_LoadMemDocument(_pin.AddrOfPinnedObject(), _bytes.Length, _password);
-        if (_doc == IntPtr.Zero) { _lastErr = Pdfium.FPDF_GetLastError(); return; }
+        if (_doc == IntPtr.Zero) { _lastErr = Pdfium.FPDF_GetLastError(); _pin.Free(); return; }
         PageCount = Pdfium.FPDF_GetPageCount(_doc);
     }
 

@@ -1,3 +1,4 @@
+using System.Formats.Asn1;
 using System.Security.Cryptography;
 using System.Security.Cryptography.Pkcs;
 using System.Security.Cryptography.X509Certificates;
@@ -65,14 +66,18 @@ public static class PdfSignatureValidator
             // The signed bytes are the ranges joined in order, skipping the gap that holds the
             // signature value.
             var signedData = ConcatByteRange(fileBytes, range);
-            // Coverage needs at least two ranges, and the last range must end within two bytes of
-            // the file end; for a 1000-byte file, 900 + 98 counts as covering it.
+            // Coverage needs at least two ranges: the first starts at byte 0, the only gap is the
+            // hex-encoded signature value with its angle brackets, each later range starts where
+            // the one before ends, and the last range ends within two bytes of the file end; for a
+            // 1000-byte file, 900 + 98 counts as covering it.
             s.CoversWholeDocument =
-                range.Length >= 4 &&
+                range.Length >= 4 && range[0] == 0 &&
+                Enumerable.Range(1, range.Length / 2 - 1).All(i =>
+                    range[2 * i] == range[2 * i - 2] + range[2 * i - 1] + (i == 1 ? contents.Length * 2 + 2 : 0)) &&
                 range[^2] + range[^1] >= fileBytes.Length - 2;
 
-            // Trailing zero padding is removed first so the CMS decoder does not see bytes that
-            // are not part of the structure.
+            // The zero padding after the CMS structure is removed first so the decoder does not
+            // see bytes that are not part of it.
             var raw = TrimZeros(contents);
 
             // PKCS#7 detached signature
@@ -104,7 +109,7 @@ public static class PdfSignatureValidator
                 // dictionary.
                 if (t != null) s.SignedTimeLocal = t.Value.ToLocalTime();
                 // Trust is only granted when the content check has already passed.
-                s.SignerTrusted = s.ContentIntact && Trusted(cert);
+                s.SignerTrusted = s.ContentIntact && Trusted(cert, cms.Certificates);
             }
 
             // A broken signature makes the status Invalid; Valid needs both trust and full
@@ -166,11 +171,12 @@ public static class PdfSignatureValidator
     /// <summary>
     /// The PDF signature value is a fixed-size placeholder padded with
     /// trailing zero bytes; strip that padding before parsing the CMS.
+    /// The length is read from the structure's own header, because the
+    /// structure itself may end in zero bytes.
     /// </summary>
     private static byte[] TrimZeros(byte[] d)
     {
-        int n = d.Length;
-        while (n > 0 && d[n - 1] == 0) n--;
+        AsnDecoder.ReadEncodedValue(d, AsnEncodingRules.BER, out _, out _, out int n);
         if (n == d.Length) return d;
         var r = new byte[n];
         Array.Copy(d, r, n);
@@ -182,12 +188,14 @@ public static class PdfSignatureValidator
     /// non-answer from CRL/OCSP shouldn't fail the signature). Returns
     /// true if the root is the platform's trusted root.
     /// </summary>
-    private static bool Trusted(X509Certificate2 cert)
+    private static bool Trusted(X509Certificate2 cert, X509Certificate2Collection embedded)
     {
         try
         {
             using var chain = new X509Chain();
             chain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
+            // Intermediates that the signature carries need not be installed on this machine.
+            chain.ChainPolicy.ExtraStore.AddRange(embedded);
             return chain.Build(cert);
         }
         catch { return false; }
@@ -226,7 +234,7 @@ public static class PdfSignatureValidator
         if (d.Length < 8) return null;
         try
         {
-            return new DateTime(
+            var t = new DateTime(
                 int.Parse(d[..4]),
                 int.Parse(d[4..6]),
                 int.Parse(d[6..8]),
@@ -234,6 +242,12 @@ public static class PdfSignatureValidator
                 d.Length >= 12 ? int.Parse(d[10..12]) : 0,
                 d.Length >= 14 ? int.Parse(d[12..14]) : 0,
                 DateTimeKind.Local);
+            // The signer's zone (Z, +HH'mm' or -HH'mm') turns the time into this machine's local
+            // time; a date without one is taken as local already.
+            if (d.Length >= 15 && d[14] == 'Z') return new DateTimeOffset(t.Ticks, TimeSpan.Zero).LocalDateTime;
+            if (d.Length < 17 || d[14] is not ('+' or '-')) return t;
+            var offset = new TimeSpan(int.Parse(d[15..17]), d.Length >= 20 ? int.Parse(d[18..20]) : 0, 0);
+            return new DateTimeOffset(t.Ticks, d[14] == '-' ? -offset : offset).LocalDateTime;
         }
         catch { return null; }
     }

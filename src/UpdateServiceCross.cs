@@ -35,7 +35,8 @@ public sealed class UpdateServiceCross
         {
             // Android is checked before Linux so that it gets its own key.
             if (OperatingSystem.IsAndroid()) return "android";
-            if (OperatingSystem.IsLinux()) return "linux-x64";
+            if (OperatingSystem.IsLinux())
+                return RuntimeInformation.ProcessArchitecture == Architecture.Arm64 ? "linux-arm64" : "linux-x64";
             if (OperatingSystem.IsMacOS())
                 return RuntimeInformation.ProcessArchitecture == Architecture.Arm64 ? "osx-arm64" : "osx-x64";
             // Any other OS falls back to the Windows key.

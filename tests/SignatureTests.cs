@@ -2,6 +2,7 @@ using System.Security.Cryptography;
 using System.Security.Cryptography.Pkcs;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
+using System.Text.RegularExpressions;
 using PdfCentral.Cross;
 using static PdfCentral.Cross.Tests.TestApp;
 
@@ -38,6 +39,15 @@ public class SignatureTests
         Assert.False(appended.CoversWholeDocument);
         Assert.Equal(SignatureStatus.Warning, appended.Status);
 
+        // Signed again over ranges that leave the first 10 bytes, or 14 bytes before the signature
+        // value, unsigned.
+        foreach (var ranges in new[] { "[0000000010 0000000704", "[0000000000 0000000700" })
+        {
+            var pdf = Encoding.Latin1.GetBytes(Encoding.Latin1.GetString(signed).Replace("[0000000000 0000000714", ranges));
+            var partial = await ReadSignature(Sign(pdf, new CmsSigner(Cert("CN=Partial", null))));
+            Assert.Equal((true, false), (partial.ContentIntact, partial.CoversWholeDocument));
+        }
+
         using var doc = await PdfEngine.OpenAsync(Data("sample.pdf"));
         Assert.Empty(await doc.GetSignaturesAsync());
     }
@@ -45,21 +55,19 @@ public class SignatureTests
     [Fact]
     public async Task A_trusted_signer_makes_the_signature_valid()
     {
-        // A fresh root of our own signs signed.pdf's placeholder again, over the same byte range.
-        using var key = RSA.Create(2048);
-        var request = new CertificateRequest("CN=Test Root Signer", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
-        using var cert = request.CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(1));
-        var pdf = await File.ReadAllBytesAsync(Data("signed.pdf"));
-        int start = IndexOf(pdf, "/Contents <") + 10, end = Array.IndexOf(pdf, (byte)'>', start) + 1;
-        var cms = new SignedCms(new ContentInfo([.. pdf[..start], .. pdf[end..]]), detached: true);
-        cms.ComputeSignature(new CmsSigner(cert));
-        Array.Fill(pdf, (byte)'0', start + 1, end - start - 2);
-        Encoding.ASCII.GetBytes(Convert.ToHexString(cms.Encode())).CopyTo(pdf, start + 1);
+        // Our own root, trusted on this machine, issues an intermediate that only the signature
+        // carries; the signature ends in an attribute whose last encoded byte is zero.
+        using var root = Cert("CN=Test Root", null);
+        using var intermediate = Cert("CN=Test Intermediate", root);
+        var signer = new CmsSigner(Cert("CN=Test Root Signer", intermediate, ca: false)) { IncludeOption = X509IncludeOption.EndCertOnly };
+        signer.Certificates.Add(intermediate);
+        signer.UnsignedAttributes.Add(new Pkcs9DocumentDescription("Approved"));
+        var pdf = Sign(await File.ReadAllBytesAsync(Data("signed.pdf")), signer);
 
         using var store = new X509Store(StoreName.Root, StoreLocation.CurrentUser);
         store.Open(OpenFlags.ReadWrite);
-        using var publicCert = X509CertificateLoader.LoadCertificate(cert.RawData);
-        store.Add(publicCert);
+        using var publicRoot = X509CertificateLoader.LoadCertificate(root.RawData);
+        store.Add(publicRoot);
         try
         {
             // The chain engine reads the user's root store again only every few seconds.
@@ -68,7 +76,7 @@ public class SignatureTests
             Assert.Equal(("Test Root Signer", true), (s.SignerName, s.SignerTrusted));
             Assert.Equal(SignatureStatus.Valid, s.Status);
         }
-        finally { store.Remove(publicCert); }
+        finally { store.Remove(publicRoot); }
     }
 
     [Fact]
@@ -79,6 +87,28 @@ public class SignatureTests
         Assert.Equal(SignatureStatus.Valid, PdfSignatureValidator.Overall([With(SignatureStatus.Valid)]));
         Assert.Equal(SignatureStatus.Warning, PdfSignatureValidator.Overall([With(SignatureStatus.Valid), With(SignatureStatus.Warning)]));
         Assert.Equal(SignatureStatus.Invalid, PdfSignatureValidator.Overall([With(SignatureStatus.Warning), With(SignatureStatus.Invalid), With(SignatureStatus.Valid)]));
+    }
+
+    private static X509Certificate2 Cert(string name, X509Certificate2? issuer, bool ca = true)
+    {
+        var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+        var request = new CertificateRequest(name, key, HashAlgorithmName.SHA256);
+        request.CertificateExtensions.Add(new X509BasicConstraintsExtension(ca, false, 0, true));
+        var from = DateTimeOffset.UtcNow.Date.AddDays(-1);
+        return issuer == null ? request.CreateSelfSigned(from, from.AddDays(3))
+            : request.Create(issuer, from, from.AddDays(3), RandomNumberGenerator.GetBytes(8)).CopyWithPrivateKey(key);
+    }
+
+    /// <summary>Signs the bytes that the file's ByteRange names again, into its placeholder.</summary>
+    private static byte[] Sign(byte[] pdf, CmsSigner signer)
+    {
+        var r = Regex.Match(Encoding.Latin1.GetString(pdf), @"/ByteRange \[(\d+) (\d+) (\d+) (\d+)").Groups.Values.Skip(1).Select(g => int.Parse(g.Value)).ToArray();
+        var cms = new SignedCms(new ContentInfo([.. pdf[r[0]..(r[0] + r[1])], .. pdf[r[2]..(r[2] + r[3])]]), detached: true);
+        cms.ComputeSignature(signer);
+        int start = IndexOf(pdf, "/Contents <") + 11, end = Array.IndexOf(pdf, (byte)'>', start);
+        Array.Fill(pdf, (byte)'0', start, end - start);
+        Encoding.ASCII.GetBytes(Convert.ToHexString(cms.Encode())).CopyTo(pdf, start);
+        return pdf;
     }
 
     private static int IndexOf(byte[] data, string text) => data.AsSpan().IndexOf(Encoding.ASCII.GetBytes(text));
