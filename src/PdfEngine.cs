@@ -206,7 +206,7 @@ public sealed class PdfEngine : IDisposable
             var pin = GCHandle.Alloc(buf, GCHandleType.Pinned);
             try
             {
-                IntPtr bmp = Pdfium.FPDFBitmap_CreateEx(w, h, 4 /* BGRA */, pin.AddrOfPinnedObject(), stride);
+                IntPtr bmp = Pdfium.FPDFBitmap_CreateEx(w, h, Pdfium.FPDFBitmap_BGRA, pin.AddrOfPinnedObject(), stride);
                 if (bmp == IntPtr.Zero) return null;
                 // The bitmap is filled opaque white first, because page content need not paint its
                 // background and the Bitmap is created as Opaque.
@@ -214,7 +214,7 @@ public sealed class PdfEngine : IDisposable
                 IntPtr pg = Pdfium.FPDF_LoadPage(_doc, page);
                 if (pg != IntPtr.Zero)
                 {
-                    Pdfium.FPDF_RenderPageBitmap(bmp, pg, 0, 0, w, h, 0, 1 /* annotations */);
+                    Pdfium.FPDF_RenderPageBitmap(bmp, pg, 0, 0, w, h, 0, Pdfium.FPDF_ANNOT);
                     Pdfium.FPDF_ClosePage(pg);
                 }
                 Pdfium.FPDFBitmap_Destroy(bmp);
@@ -340,9 +340,9 @@ public sealed class PdfEngine : IDisposable
             if (dest == IntPtr.Zero)
             {
                 IntPtr action = Pdfium.FPDFBookmark_GetAction(bm);
-                // Action type 1 is treated as an in-document go-to whose destination is followed.
-                // Other action types keep PageIndex at -1.
-                if (action != IntPtr.Zero && Pdfium.FPDFAction_GetType(action) == 1)
+                // An in-document go-to action's destination is followed. Other action types keep
+                // PageIndex at -1.
+                if (action != IntPtr.Zero && Pdfium.FPDFAction_GetType(action) == Pdfium.PDFACTION_GOTO)
                     dest = Pdfium.FPDFAction_GetDest(_doc, action);
             }
             if (dest != IntPtr.Zero)
@@ -392,8 +392,8 @@ public sealed class PdfEngine : IDisposable
                         if (action != IntPtr.Zero)
                         {
                             uint t = Pdfium.FPDFAction_GetType(action);
-                            if (t == 1) dest = Pdfium.FPDFAction_GetDest(_doc, action);
-                            else if (t == 3) uri = Pdfium.GetUriPath(_doc, action);
+                            if (t == Pdfium.PDFACTION_GOTO) dest = Pdfium.FPDFAction_GetDest(_doc, action);
+                            else if (t == Pdfium.PDFACTION_URI) uri = Pdfium.GetUriPath(_doc, action);
                         }
                     }
                     if (dest != IntPtr.Zero)
