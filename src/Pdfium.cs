@@ -223,7 +223,7 @@ internal static class Pdfium
         uint n = FPDFSignatureObj_GetContents(sig, null!, 0);
         // Zero means no contents; the caller turns an empty array into an unreadable signature.
         if (n == 0) return [];
-        var b = new byte[(int)n];
+        var b = new byte[n];
         FPDFSignatureObj_GetContents(sig, b, n);
         return b;
     }
@@ -234,7 +234,7 @@ internal static class Pdfium
         uint n = FPDFSignatureObj_GetByteRange(sig, null!, 0);
         // An empty range makes the validator fail the signature as unreadable.
         if (n == 0) return [];
-        var r = new int[(int)n];
+        var r = new int[n];
         FPDFSignatureObj_GetByteRange(sig, r, n);
         return r;
     }
@@ -243,7 +243,7 @@ internal static class Pdfium
     {
         uint n = FPDFSignatureObj_GetSubFilter(sig, null!, 0);
         if (n == 0) return "";
-        var b = new byte[(int)n];
+        var b = new byte[n];
         FPDFSignatureObj_GetSubFilter(sig, b, n);
         // The value is a NUL-terminated ASCII name, so the text stops at the first zero byte, or
         // spans the whole buffer if there is none.
@@ -257,7 +257,7 @@ internal static class Pdfium
         // The value is UTF-16-LE with a two-byte terminator, so two bytes or fewer is just the
         // terminator and gives an empty reason.
         if (n <= 2) return "";
-        var b = new byte[(int)n];
+        var b = new byte[n];
         FPDFSignatureObj_GetReason(sig, b, n);
         // Trailing NUL chars left by the terminator are removed after decoding.
         return Encoding.Unicode.GetString(b).TrimEnd('\0');
@@ -267,7 +267,7 @@ internal static class Pdfium
     {
         uint n = FPDFSignatureObj_GetTime(sig, null!, 0);
         if (n == 0) return "";
-        var b = new byte[(int)n];
+        var b = new byte[n];
         FPDFSignatureObj_GetTime(sig, b, n);
         // The PDF date string is ASCII and NUL-terminated; only the part before the first zero is
         // kept.
@@ -280,7 +280,7 @@ internal static class Pdfium
         uint n = FPDFBookmark_GetTitle(bookmark, null!, 0);
         // Two bytes or fewer holds only the UTF-16 terminator, so the title is empty.
         if (n <= 2) return "";
-        var b = new byte[(int)n];
+        var b = new byte[n];
         FPDFBookmark_GetTitle(bookmark, b, n);
         return Encoding.Unicode.GetString(b).TrimEnd('\0');
     }
@@ -291,7 +291,7 @@ internal static class Pdfium
         // A length of 1 is just the NUL terminator, so the result is null rather than an empty
         // string.
         if (n <= 1) return null;
-        var b = new byte[(int)n];
+        var b = new byte[n];
         FPDFAction_GetURIPath(document, action, b, n);
         int i = Array.IndexOf(b, (byte)0);
         if (i < 0) i = b.Length;
